@@ -22,10 +22,13 @@ namespace GetInstallPath.Tests
 
         public void Dispose() => Directory.Delete(m_strDir, true);
 
+        // Mono stores a key lower-cased, one folder a key.
+        string KeyPath(string strKey) => Path.Combine(m_strDir, "registry", "LocalMachine", strKey.ToLowerInvariant().Replace('\\', '/'));
+
         // Registers a version key: stored lower-cased, listed under its registered name.
         void Register(string strKey, string strSubKey, string strInstallDir = null)
         {
-            string strPath = Path.Combine(m_strDir, "registry", "LocalMachine", strKey.ToLowerInvariant().Replace('\\', '/'));
+            string strPath = KeyPath(strKey);
             Directory.CreateDirectory(Path.Combine(strPath, strSubKey));
             string strInstall = Path.Combine(strPath, strSubKey.ToLowerInvariant(), "install");
             Directory.CreateDirectory(strInstall);
@@ -108,7 +111,7 @@ namespace GetInstallPath.Tests
         [Fact]
         public void SkipsEmptyKeyAndKeysWithoutInstallDirAndNonNumericSuffixes()
         {
-            Directory.CreateDirectory(Path.Combine(m_strDir, "registry", "LocalMachine", "software", "priteno systems, inc."));
+            Directory.CreateDirectory(KeyPath(Native));
             Register(Wow, "PowerDB.v12.0");
             Register(Wow, "PowerDB.vBeta", "C:\\PowerDBBeta");
             Register(Wow, "PowerDB.v1.0", "C:\\PowerDB1");
