@@ -72,6 +72,7 @@ namespace GetInstallPath
                         if (rgstrKeys.Length == 0)
                         {
                             vLog("Failed to get subkey names, PowerDB not installed.");
+                            key.Close();
                             continue;
                         }
 
@@ -99,13 +100,15 @@ namespace GetInstallPath
 
                                     if (subKey != null)
                                     {
-                                        subKey = subKey.OpenSubKey(c_strInstallRegKey);
+                                        using (RegistryKey versionKey = subKey)
+                                            subKey = versionKey.OpenSubKey(c_strInstallRegKey);
                                         if (subKey != null)
                                         {
                                             // A missing InstallDir value makes GetValue return
                                             // null, and ToString throws. The catch below turns
                                             // that into an empty path, so the key is skipped.
-                                            strInstallPath = subKey.GetValue(c_strInstallDir).ToString();
+                                            using (subKey)
+                                                strInstallPath = subKey.GetValue(c_strInstallDir).ToString();
                                             vLog("strInstallPath: " + strInstallPath);
                                         }
                                     }
@@ -151,6 +154,7 @@ namespace GetInstallPath
                                 }
                             }
                         }  // for j
+                        key.Close();
 
                         // The WOW6432Node key is only searched when the native key gave no usable
                         // version. A higher version registered only there is never seen.
