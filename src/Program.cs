@@ -54,12 +54,12 @@ namespace GetInstallPath
                 {
                     if (iRegKey == 0)
                     {
-                        vLog("Open registry key: " + "SOFTWARE\\Priteno Systems, Inc.");
+                        vLog("Open registry key: " + c_strPowerDBReg);
                         key = Registry.LocalMachine.OpenSubKey(c_strPowerDBReg, false);
                     }
                     else if (iRegKey == 1)
                     {
-                        vLog("Open registry key: " + "SOFTWARE\\WOW6432Node\\Priteno Systems, Inc.");
+                        vLog("Open registry key: " + c_strWOWPowerDBReg);
                         key = Registry.LocalMachine.OpenSubKey(c_strWOWPowerDBReg, false);
                     }
 
@@ -168,11 +168,11 @@ namespace GetInstallPath
                     {
                         if (iRegKey == 0)
                         {
-                            vLog("Failed to open registry key: " + "SOFTWARE\\Priteno Systems, Inc.");
+                            vLog("Failed to open registry key: " + c_strPowerDBReg);
                         }
                         else
                         {
-                            vLog("Failed to open registry key: " + "SOFTWARE\\WOW6432Node\\Priteno Systems, Inc.");
+                            vLog("Failed to open registry key: " + c_strWOWPowerDBReg);
                         }
                     }
                 }  // for iRegKey
